@@ -169,7 +169,7 @@ namespace EnemyAiToggle
 
         private void OnGUI()
         {
-            if (Time.unscaledTime > _messageUntil || string.IsNullOrEmpty(_message)) return;
+            if (Time.unscaledTime >= _messageUntil || string.IsNullOrEmpty(_message)) return;
             var content = new GUIContent(_message);
             var style = new GUIStyle(GUI.skin.box) { wordWrap = true };
             // The box is as wide as the text, up to MessageMaxWidth. Example: text needing 1200 px
