@@ -97,17 +97,17 @@ namespace EnemyAiToggle
                 SettingMove.Move(Config, "Message", m.Definition.Key, m);
 
             // one-time migration: the message default was 2 s and the on-screen message is now 4 s; a config still holding the old default is raised once, anything else is the player's number and is never touched
-            string seconds_flag = System.IO.Path.Combine(BepInEx.Paths.ConfigPath, "galteno.sotf.enemyaitoggle.seconds-0.1.21.done");
+            string secondsFlag = System.IO.Path.Combine(BepInEx.Paths.ConfigPath, "galteno.sotf.enemyaitoggle.seconds-0.1.21.done");
             // The flag file limits this to one run per install. Once it exists, a player who sets
             // 2 s again keeps 2 s.
-            if (!System.IO.File.Exists(seconds_flag))
+            if (!System.IO.File.Exists(secondsFlag))
             {
                 if (MessageSeconds.Value == 2f)
                 {
                     MessageSeconds.Value = 4f;
                     Logger.LogInfo("Texts/MessageSeconds was the old default 2 s: set to the new default 4 s (once only).");
                 }
-                System.IO.File.WriteAllText(seconds_flag, "MessageSeconds default 2 -> 4 migrated once (see NOTES).");
+                System.IO.File.WriteAllText(secondsFlag, "MessageSeconds default 2 -> 4 migrated once (see NOTES).");
             }
 
             // Changing EnemiesFrozen, by the key or in the config file, re-applies to every
