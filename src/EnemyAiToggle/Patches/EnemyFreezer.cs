@@ -35,19 +35,19 @@ namespace EnemyAiToggle.Patches
         /// Re-checks every creature, inactive ones included, and forgets frozen ones that no longer exist
         public static void ApplyToAll()
         {
-            int checked_ = 0;
+            int checkedCount = 0;
             // Passing true includes inactive objects, so creatures in disabled parts of the scene
             // are frozen or released too.
             foreach (var actor in Object.FindObjectsOfType<VailActor>(true))
             {
                 Apply(actor);
-                checked_++;
+                checkedCount++;
             }
             // Destroyed Unity objects compare equal to null. The keys are copied into a list so
             // removing them does not disturb the enumeration.
             foreach (var gone in FrozenByUs.Where(e => e.Value.Actor == null).Select(e => e.Key).ToList())
                 FrozenByUs.Remove(gone);
-            ModLog.Trace($"Enemy AI {(Plugin.EnemiesFrozen.Value ? "OFF" : "ON")}: {checked_} creature(s) checked, {FrozenByUs.Count} frozen by this mod, animations {(Plugin.StopAnimations.Value ? "stopped" : "kept")}");
+            ModLog.Trace($"Enemy AI {(Plugin.EnemiesFrozen.Value ? "OFF" : "ON")}: {checkedCount} creature(s) checked, {FrozenByUs.Count} frozen by this mod, animations {(Plugin.StopAnimations.Value ? "stopped" : "kept")}");
         }
 
         private static void Apply(VailActor actor)
